@@ -84,7 +84,8 @@ public partial class App : Application
 			// Marked handled so the app keeps running.
 			args.Handled = true;
 		};
-		var window = new BrowserWindow(e.Args.Contains("--render"));
+		// --classic starts the older native window instead of the web interface.
+		Window window = e.Args.Contains("--classic") ? new MainWindow { RenderPreview = e.Args.Contains("--render") } : new BrowserWindow(e.Args.Contains("--render"));
 		MainWindow = window;
 		window.Show();
 	}

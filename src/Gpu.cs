@@ -206,7 +206,7 @@ public static class Gpu
               default: throw new IOException("Niedozwolona operacja GPU.");
             }
           }
-          Console.WriteLine(Resources.Json(new { id, ok = true, result }));
+          Console.WriteLine(Resources.Json(new { id, ok = true, data = result }));
         }
         catch (Exception ex) { Console.WriteLine(Resources.Json(new { id, ok = false, error = ex.Message })); }
         finally { mutex.Release(); }

@@ -27,7 +27,7 @@ public sealed class JsonProcess : IDisposable
         }
     }
 
-    public JsonProcess(string path, string[] args)
+    public JsonProcess(string path, params string[] args)
     {
         var start = new ProcessStartInfo(path)
         {

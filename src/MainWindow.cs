@@ -149,10 +149,14 @@ public partial class MainWindow:Window{
   try{var (active,plans)=await Task.Run(()=>(Power.Active(),Power.Plans()));if(requestVersion!=navigationVersion)return;Page.Children.Remove(loading);
    // A plan with an empty name is labelled by its identifier. The active plan gets no button, so
    // re-applying it cannot be triggered from here.
-   foreach(var plan in plans){bool current=plan.g==active;var s=Stack(Text(plan.name.Length>0?plan.name:plan.g,19,bold:true),Text(plan.g,11,Muted));Gap(s,12);if(current)s.Children.Add(Text("● Aktualnie aktywny",13,Accent));else s.Children.Add(Button("Włącz ten plan",async()=>{if(!Confirm("Zmienić plan zasilania?",plan.name+"\n\nPoprzedni plan zostanie zapisany w Historii. Dostępność i działanie planów zależą od urządzenia."))return;await Work(()=>{engine.Apply("Plan zasilania: "+plan.name,new[]{Catalog.Power(plan.g)});return "Zmieniono i zweryfikowano plan zasilania.";});}));Page.Children.Add(Card(s));}
+   foreach(var plan in plans){bool current=plan.Id==active;var s=Stack(Text(plan.Name.Length>0?plan.Name:plan.Id,19,bold:true),Text(plan.Id,11,Muted));Gap(s,12);if(current)s.Children.Add(Text("● Aktualnie aktywny",13,Accent));else s.Children.Add(Button("Włącz ten plan",async()=>{if(!Confirm("Zmienić plan zasilania?",plan.Name+"\n\nPoprzedni plan zostanie zapisany w Historii. Dostępność i działanie planów zależą od urządzenia."))return;await Work(()=>{engine.Apply("Plan zasilania: "+plan.Name,new[]{Catalog.Power(plan.Id)});return "Zmieniono i zweryfikowano plan zasilania.";});}));Page.Children.Add(Card(s));}
    Page.Children.Add(Button("Otwórz ustawienia zasilania Windows",()=>Open("ms-settings:powersleep")));
   }catch(Exception ex){if(current=="Zasilanie")loading.Text="Błąd odczytu: "+ex.Message;}
  }
+ /// <summary>
+ /// Process and network readings are taken once when this view is built; "Odśwież odczyty" rebuilds
+ /// the page to take them again.
+ /// </summary>
  void Diagnostics(){
   Subtitle("Odczyty i narzędzia Windows pomagają znaleźć przyczynę problemu przed optymalizacją.");
   var tools=new WrapPanel();foreach(var t in new[]{("Aplikacje autostartu","ms-settings:startupapps"),("Pamięć i czyszczenie","ms-settings:storagesense"),("Ustawienia grafiki","ms-settings:display-advancedgraphics"),("Tryb gry","ms-settings:gaming-gamemode"),("Przechwytywanie","ms-settings:gaming-gamedvr")}){var b=Button(t.Item1,()=>Open(t.Item2));b.Margin=new Thickness(0,0,8,10);tools.Children.Add(b);}Page.Children.Add(tools);

@@ -14,9 +14,9 @@ public static class Planner {
         if(k==RegistryValueKind.DWord)value=(int)global::System.Convert.ToInt64(value);
         // Registry ids are lowercased so that paths and names differing only in case collapse to
         // one setting when duplicates are dropped.
-        return new("registry|"+path.ToLowerInvariant()+"|"+name.ToLowerInvariant(),path,name,k,Resources.Json(value));
+        return new("registry|"+path.ToLowerInvariant()+"|"+name.ToLowerInvariant(),path,name,(int)k,Resources.Json(value));
     }
-    public static Setting System(string type,string name,object value)=>new(type+"|"+name,"@"+type,name,RegistryValueKind.String,Resources.Json(value));
+    public static Setting System(string type,string name,object value)=>new(type+"|"+name,"@"+type,name,(int)RegistryValueKind.String,Resources.Json(value));
     public static List<Setting> Resolve(TweakDefinition tweak){
         var result=new List<Setting>();
         foreach(var o in tweak.Operations){

@@ -168,9 +168,9 @@ public static class SelfTests
         });
         Test("Read-only telemetry works on this Windows host", () =>
         {
-            Assert(Telemetry.Sample().Memory.Total != 0, "RAM invalid");
+            Assert(Telemetry.Sample().memory.Total != 0, "RAM invalid");
             Assert(Telemetry.Disk().TotalSize > 0, "Disk invalid");
-            Assert(Power.Plans().Any(x => x.Guid == Power.Active()), "Active power plan missing");
+            Assert(Power.Plans().Any(x => x.Id == Power.Active()), "Active power plan missing");
         });
         Test("122 catalog entries have valid allowlisted operation types", () =>
         {

@@ -146,7 +146,7 @@ public class BrowserWindow : Window
             string version = assembly.ManifestModule.ModuleVersionId.ToString("N"), webRoot = Path.Combine(MelmeMex.Resources.Root, "web-2.0"), current = Path.Combine(webRoot, version);
             Directory.CreateDirectory(current);
             foreach (var name in assembly.GetManifestResourceNames().Where(n => n.StartsWith("MelmeMex.Web.")))
-            { using var s = assembly.GetManifestResourceStream(name)!; using var f = File.Create(Path.Combine(current, name[11..])); s.CopyTo(f); }
+            { using var s = assembly.GetManifestResourceStream(name)!; using var f = File.Create(Path.Combine(current, name[13..])); s.CopyTo(f); }
             // Test runs use their own user data folder, so their browser state stays apart from
             // normal use. DevTools are enabled only in that mode.
             var env = await CoreWebView2Environment.CreateAsync(userDataFolder: Path.Combine(MelmeMex.Resources.Root, render ? "webview-tests" : "webview"));
@@ -269,7 +269,7 @@ public class BrowserWindow : Window
         var latency = await backend.Call("latency", MelmeMex.Resources.Parse("{\"host\":\"127.0.0.1\"}"));
         var latencyDoc = MelmeMex.Resources.Parse(MelmeMex.Resources.Json(latency));
         // The latency call against loopback must report exactly 8 sent probes.
-        if (latencyDoc.GetProperty("sent").GetInt32() != 8) throw new IOException("Invalid latency result");
+        if (latencyDoc.GetProperty("attempted").GetInt32() != 8) throw new IOException("Invalid latency result");
         results.Add("PASS loopback latency " + MelmeMex.Resources.Json(latency));
         File.WriteAllText("ui-test-results.txt", string.Join(Environment.NewLine, results) + "\n15 screens rendered; interactive controls, diagnostics, latency and mutation guard checked. System mutation disabled.");
         Application.Current.Shutdown(0);

@@ -1,0 +1,2 @@
+Clear-DnsClientCache
+ConvertTo-Json -InputObject 'DNS cache cleared.' -Compress
