@@ -10,7 +10,7 @@ namespace MelmeMex;
 /// </summary>
 public class WindowsStore : ISettingsStore
 {
-    static readonly ValueState Absent = new(false, 0, "");
+    protected static readonly ValueState Absent = new(false, 0, "");
     static (RegistryKey Hive, string Key) Split(string path) =>
         path.StartsWith(@"HKLM:\", StringComparison.OrdinalIgnoreCase) ? (Registry.LocalMachine, path[6..])
         : (Registry.CurrentUser, path.StartsWith(@"HKCU:\", StringComparison.OrdinalIgnoreCase) ? path[6..] : path);
@@ -52,10 +52,10 @@ public sealed class RuntimeStore : WindowsStore
     public override ValueState Read(Setting s) => s.Path switch
     {
         "@planExists" => State(Resources.Json(Power.Plans().Any(p => p.Id == s.Name))),
-        "@powerSetting" => NativePower.Read(s.Name) is { } value ? State(value) : new(false, 0, ""),
+        "@powerSetting" => NativePower.Read(s.Name) is { } value ? State(value) : Absent,
         "@ui" => State(NativeUi.Read(s.Name)),
         "@powerPlan" => base.Read(s),
-        _ when s.Path.StartsWith('@') => Resources.PS("read", new { type = s.Path[1..], name = s.Name }) is { ValueKind: not JsonValueKind.Null } read ? State(Resources.Json(read)) : new(false, 0, ""),
+        _ when s.Path.StartsWith('@') => Resources.PS("read", new { type = s.Path[1..], name = s.Name }) is { ValueKind: not JsonValueKind.Null } read ? State(Resources.Json(read)) : Absent,
         _ => base.Read(s)
     };
     public override void Write(Setting s, ValueState v)

@@ -34,7 +34,6 @@ sealed class GuardSession : IDisposable
         Assert.Equal(next, reply.GetProperty("id").GetInt64());
         return reply.GetProperty("ok").GetBoolean() ? reply.GetProperty("data") : throw new IOException(reply.GetProperty("error").GetString());
     }
-    public static double Temperature(JsonElement state) => state.GetProperty("snapshot").GetProperty("gpu").GetProperty("tempC").GetDouble();
     public void Dispose()
     {
         input.Dispose();
@@ -97,7 +96,7 @@ public class GpuTests
         Assert.False(state.GetProperty("active").GetBoolean());
         Assert.Contains("temperature", state.GetProperty("lastError").GetString());
         Assert.Equal(0, state.GetProperty("snapshot").GetProperty("gpu").GetProperty("coreOffsetMhz").GetInt32());
-        Assert.True(GuardSession.Temperature(state) < 85);
+        Assert.True(state.GetProperty("snapshot").GetProperty("gpu").GetProperty("tempC").GetDouble() < 85);
         session.Send("stop");
     }
 }
