@@ -254,8 +254,13 @@ function renderStatus(cat, rows) {
   }
 }
 
-async function loadStatus(cat) {
-  const r = await once('status:' + cat, 'status', { category: cat });
+// A repeated visit waits for the read in flight; a read after an apply always runs, and only a page's newest read is shown.
+const statusReads = {};
+async function loadStatus(cat, fresh = false) {
+  if (statusReads[cat] && !fresh) return;
+  const read = statusReads[cat] = call('status', { category: cat }), r = await read;
+  if (statusReads[cat] !== read) return;
+  delete statusReads[cat];
   if (r) renderStatus(cat, r);
 }
 
@@ -265,7 +270,7 @@ async function applyIds(ids, cat) {
   if (!r) return;
   setStatus(r.Message);
   renderHistory(r.History);
-  for (const c of cat ? [cat] : CATEGORIES) loadStatus(c);
+  for (const c of cat ? [cat] : CATEGORIES) loadStatus(c, true);
 }
 
 function refreshControls() {
@@ -275,6 +280,7 @@ function refreshControls() {
   }
   $('#profile-save').textContent = `Save current selection (${state.selected.size})`;
   $('#gpu-apply').disabled = !state.gpuCaps;
+  $('#restore-all').disabled = !state.restorable;
   $('#boost-start').disabled = !state.chosen;
 }
 
@@ -319,6 +325,7 @@ function setBounds(id, min, max) {
 onClick($('#gpu-start'), async () => {
   const r = await call('gpuStart');
   if (!r) return;
+  setStatus('Overclocker started.');
   const c = state.gpuCaps = r.caps;
   show('#gpu-caps', c);
   setBounds('#gpu-core', c.coreOffsetMinMhz, c.coreOffsetMaxMhz);
@@ -328,8 +335,9 @@ onClick($('#gpu-start'), async () => {
 });
 
 const refreshGpu = async () => renderSnapshot(await call('gpuSnapshot'));
+const gpuDone = async text => { setStatus(text); await refreshGpu(); };
 onClick($('#gpu-snapshot'), refreshGpu);
-onClick($('#gpu-reset'), async () => { if (await call('gpuReset') !== undefined) await refreshGpu(); });
+onClick($('#gpu-reset'), async () => { if (await call('gpuReset') !== undefined) await gpuDone('GPU settings reset.'); });
 
 const bounded = id => {
   const input = $(id), v = Math.round(Number(input.value));
@@ -338,12 +346,12 @@ const bounded = id => {
 onClick($('#gpu-apply'), async () => {
   const args = { coreOffsetMhz: bounded('#gpu-core'), memOffsetMhz: bounded('#gpu-mem'), powerPercent: bounded('#gpu-power') };
   $('#gpu-core').value = args.coreOffsetMhz; $('#gpu-mem').value = args.memOffsetMhz; $('#gpu-power').value = args.powerPercent;
-  if (await call('gpuApply', args) !== undefined) await refreshGpu();
+  if (await call('gpuApply', args) !== undefined) await gpuDone('GPU settings applied.');
 });
 onClick($('#gpu-fan-set'), async () => {
   const percent = bounded('#gpu-fan');
   $('#gpu-fan').value = percent;
-  if (await call('gpuFan', { percent }) !== undefined) await refreshGpu();
+  if (await call('gpuFan', { percent }) !== undefined) await gpuDone(`Fan set to ${percent} %.`);
 });
 
 function curveRow(temp, percent) {
@@ -357,9 +365,10 @@ $('#gpu-curve').append(curveRow(40, 30), curveRow(60, 50), curveRow(80, 100));
 $('#gpu-curve-add').addEventListener('click', () => {
   const rows = $$('#gpu-curve tr');
   if (rows.length >= 8) return showError('A fan curve has at most 8 points.');
-  const last = rows[rows.length - 1], t = Number($('.temp', last).value);
-  if (t >= 85) return showError('The last point is already at 85 °C.');
-  last.before(curveRow(Math.round(t - 1), $('.percent', last).value));
+  const last = rows[rows.length - 1], prev = rows[rows.length - 2], value = (tr, c) => Number($(c, tr).value);
+  const t = value(last, '.temp'), tp = value(prev, '.temp');
+  if (!(t - tp >= 2)) return showError('No room for a new point: the last two points must be at least 2 °C apart.');
+  last.before(curveRow(Math.floor((tp + t) / 2), Math.round((value(prev, '.percent') + value(last, '.percent')) / 2)));
 });
 
 function curvePoints() {
@@ -372,7 +381,7 @@ function curvePoints() {
 onClick($('#gpu-curve-apply'), async () => {
   const points = curvePoints();
   if (!points) return showError('Use 3–8 points: temperatures rising within 20–85 °C, fan 30–100 % never falling, last point 100 %.');
-  if (await call('gpuCurve', { points }) !== undefined) await refreshGpu();
+  if (await call('gpuCurve', { points }) !== undefined) await gpuDone('Fan curve applied.');
 });
 
 // ---------- latency ----------
@@ -494,8 +503,8 @@ $('#ms-settings').append(...SETTINGS_PAGES.map(([name, uri]) => {
 
 function renderHistory(list) {
   if (!list) return;
-  const rows = [...list].sort((a, b) => new Date(b.Created) - new Date(a.Created));
-  $('#restore-all').disabled = !rows.some(j => j.Status !== 'Restored');
+  const rows = list; // Backend sends them newest first by Sequence; Created follows the wall clock.
+  $('#restore-all').disabled = !(state.restorable = rows.some(j => j.Status !== 'Restored'));
   $('#journals').replaceChildren(rows.length ? h('table', {},
     h('thead', {}, h('tr', {}, ['Date', 'Title', 'Status', 'Applied changes', 'Error', ''].map(x => h('th', {}, x)))),
     h('tbody', {}, rows.map(j => {
