@@ -22,6 +22,8 @@ public class CatalogTests
         var used = all.SelectMany(t => t.Operations).Select(o => Planner.Str(o, "type")).ToHashSet();
         Assert.Subset(Types.ToHashSet(), used);
         Assert.Equal(Types.Length, used.Count);
+        // A standard user cannot write under HKLM or a Policies key, so Backend must ask for elevation first.
+        Assert.All(all.Where(t => t.Operations.Any(o => Planner.Str(o, "type") == "registry" && Regex.IsMatch(Planner.Str(o, "path"), @"^HKLM:|\\Policies\\"))), t => Assert.True(t.Admin, t.Id));
         Assert.Equal("powerSetting", Planner.Str(FullCatalog.Get("power-cpu-max-100").Operations.Single(), "type"));
         Assert.Throws<ArgumentException>(() => FullCatalog.Get("no-such-tweak"));
         // The page reads the fields that the C# side leaves out.

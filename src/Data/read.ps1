@@ -74,7 +74,7 @@ switch ($type) {
         if (-not $values.ContainsKey($name)) { throw "Unsupported fsutil setting: $name" }
         $value = Get-RegistryValue $fileSystem $values[$name]
         if ($null -ne $value) {
-            if ($name -eq 'disablelastaccess') { $value = $value -band 1 }
+            if ($name -eq 'disablelastaccess') { $value = $value -band 3 }
             $result = [int]$value
         }
     }
