@@ -158,10 +158,10 @@ public static class Gpu
               case "fan":
                 {
                   if (!caps.TryGetProperty("fanControlSupported", out var fanMode) || fanMode.ValueKind != JsonValueKind.True) throw new IOException("The driver does not support manual fan control.");
-                  // Clearing the curve stops the supervisor from overriding the manual speed.
-                  curve = null;
                   int percent = r.GetProperty("percent").GetInt32();
                   if (percent < 30 || percent > 100) throw new IOException("Manual fan range: 30–100%.");
+                  // Clearing the curve stops the supervisor from overriding the manual speed.
+                  curve = null;
                   Directory.CreateDirectory(Resources.Root);
                   // The marker is flushed to disk before active is set and before the bridge
                   // changes anything. If the process dies mid-change, the next Start finds it and

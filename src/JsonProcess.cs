@@ -76,7 +76,7 @@ public sealed class JsonProcess : IDisposable
                 try { response = Resources.Parse(line); } catch { continue; }
                 // Replies with another id, or no id, are skipped, so a late answer to a request
                 // that timed out is read past rather than taken for this one.
-                if (response.TryGetProperty("id", out var responseId) && responseId.GetInt64() == id)
+                if (response.ValueKind == JsonValueKind.Object && response.TryGetProperty("id", out var responseId) && responseId.ValueKind == JsonValueKind.Number && responseId.TryGetInt64(out var responseNumber) && responseNumber == id)
                 {
                     if (!response.GetProperty("ok").GetBoolean())
                         throw new IOException(response.GetProperty("error").GetString());

@@ -30,14 +30,20 @@ public static class Boost
         var process = Process.GetProcessById(pid);
         // A reused PID would point at a different process, so the exact start time in UTC ticks
         // must match the one the caller saw. The app's own process and processes without a main
-        // window title are refused.
-        if (process.Id == Environment.ProcessId || process.StartTime.ToUniversalTime().Ticks != expectedStart
-            || string.IsNullOrWhiteSpace(process.MainWindowTitle))
-        { process.Dispose(); throw new IOException("The selected process no longer exists or does not have an application window."); }
-        // The original priority is saved before it is raised so that Stop and the watcher can put
-        // it back.
-        previous = process.PriorityClass; start = expectedStart;
-        process.PriorityClass = ProcessPriorityClass.AboveNormal; game = process;
+        // window title are refused. A process that cannot be read or raised is released before the
+        // error goes on.
+        try
+        {
+            if (process.Id == Environment.ProcessId || process.StartTime.ToUniversalTime().Ticks != expectedStart
+                || string.IsNullOrWhiteSpace(process.MainWindowTitle))
+                throw new IOException("The selected process no longer exists or does not have an application window.");
+            // The original priority is saved before it is raised so that Stop and the watcher can put
+            // it back.
+            previous = process.PriorityClass; start = expectedStart;
+            process.PriorityClass = ProcessPriorityClass.AboveNormal;
+        }
+        catch { process.Dispose(); throw; }
+        game = process;
         try
         {
             // The watcher is a separate copy of this executable. It restores the game's priority
