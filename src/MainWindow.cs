@@ -47,11 +47,11 @@ public partial class MainWindow:Window{
     // Child 0 of the quick panel is the Gaming profile and child 3 is the clear button.
     Navigate("Optymalizacja");var wrap=Page.Children.OfType<WrapPanel>().First();((Button)wrap.Children[0]).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
     if(selections.Count(x=>x.Value.IsChecked==true)!=2||selections["mouse"].IsChecked==true)throw new Exception("Gaming profile UI check failed.");
-    if(!((Button)ActionBar.Children.OfType<Button>().Single()).IsEnabled)throw new Exception("Apply button UI check failed.");
+    if(!ActionBar.Children.OfType<Button>().Single().IsEnabled)throw new Exception("Apply button UI check failed.");
     // The query "myszy" must leave exactly one visible card in the tweak list.
     Page.Children.OfType<TextBox>().Single().Text="myszy";if(Page.Children.OfType<StackPanel>().Single().Children.OfType<Border>().Count(x=>x.Visibility==Visibility.Visible)!=1)throw new Exception("Search UI check failed.");
     ((Button)wrap.Children[3]).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-    if(selections.Any(x=>x.Value.IsChecked==true)||((Button)ActionBar.Children.OfType<Button>().Single()).IsEnabled)throw new Exception("Clear selection UI check failed.");
+    if(selections.Any(x=>x.Value.IsChecked==true)||ActionBar.Children.OfType<Button>().Single().IsEnabled)throw new Exception("Clear selection UI check failed.");
     // The checks must leave the history count unchanged, which proves no settings were written.
     Navigate("Historia i kopie");if(engine.History().Count!=historyBefore)throw new Exception("UI read-only checks unexpectedly mutated history.");
     File.WriteAllText(Path.Combine("artifacts","ui-test-results.txt"),"PASS Five views rendered\nPASS Gaming profile selects two settings, excludes mouse acceleration\nPASS Apply action reflects selection\nPASS Text filter\nPASS Clear selection\nPASS No settings operation recorded during UI checks");

@@ -114,7 +114,7 @@ public static class Planner {
         }
         // An empty result is an error unless the tweak has a "settings" or "dnsFlush" operation,
         // since those add no setting and still count as supported.
-        if(result.Count==0&&!tweak.Operations.Any(o=>{var t=Str(o,"type");return t=="settings"||t=="dnsFlush";}))throw new global::System.NotSupportedException("No supported devices or services on this computer.");
+        if(result.Count==0&&!tweak.Operations.Any(o=>Str(o,"type") is "settings" or "dnsFlush"))throw new global::System.NotSupportedException("No supported devices or services on this computer.");
         // Duplicate ids keep the first setting produced, so a later operation that targets the
         // same registry value or system item is dropped rather than overriding it.
         return result.DistinctBy(s=>s.Id).ToList();
