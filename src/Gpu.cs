@@ -122,7 +122,7 @@ public static class Gpu
           }
           catch (Exception ex)
           {
-            lastError = ex.Message; try { await Reset(); } catch (Exception ex2) { Resources.Log("GPU RESET FAILED: " + ex2.Message); }
+            lastError = ex.Message; try { await Reset(); } catch (Exception resetError) { Resources.Log("GPU RESET FAILED: " + resetError.Message); }
           }
         }
         finally { mutex.Release(); }
@@ -181,7 +181,7 @@ public static class Gpu
                 Directory.CreateDirectory(Resources.Root);
                 // The same crash-recovery marker as for fan control. Its content is never read;
                 // only its existence matters.
-                using (var writer = new FileStream(marker, FileMode.Create, FileAccess.Write, FileShare.None)) using (var writer2 = new StreamWriter(writer)) { writer2.Write(DateTime.UtcNow.ToString("O")); writer2.Flush(); writer.Flush(true); }
+                using (var writer = new FileStream(marker, FileMode.Create, FileAccess.Write, FileShare.None)) using (var text = new StreamWriter(writer)) { text.Write(DateTime.UtcNow.ToString("O")); text.Flush(); writer.Flush(true); }
                 active = true;
                 try { result = await bridge!.Request("applyGpu", r); }
                 catch { await Reset(); throw; }

@@ -149,7 +149,7 @@ public partial class MainWindow:Window{
   try{var (active,plans)=await Task.Run(()=>(Power.Active(),Power.Plans()));if(requestVersion!=navigationVersion)return;Page.Children.Remove(loading);
    // A plan with an empty name is labelled by its identifier. The active plan gets no button, so
    // re-applying it cannot be triggered from here.
-   foreach(var plan in plans){bool current=plan.Id==active;var s=Stack(Text(plan.Name.Length>0?plan.Name:plan.Id,19,bold:true),Text(plan.Id,11,Muted));Gap(s,12);if(current)s.Children.Add(Text("● Aktualnie aktywny",13,Accent));else s.Children.Add(Button("Włącz ten plan",async()=>{if(!Confirm("Zmienić plan zasilania?",plan.Name+"\n\nPoprzedni plan zostanie zapisany w Historii. Dostępność i działanie planów zależą od urządzenia."))return;await Work(()=>{engine.Apply("Plan zasilania: "+plan.Name,new[]{Catalog.Power(plan.Id)});return "Zmieniono i zweryfikowano plan zasilania.";});}));Page.Children.Add(Card(s));}
+   foreach(var plan in plans){bool isActive=plan.Id==active;var s=Stack(Text(plan.Name.Length>0?plan.Name:plan.Id,19,bold:true),Text(plan.Id,11,Muted));Gap(s,12);if(isActive)s.Children.Add(Text("● Aktualnie aktywny",13,Accent));else s.Children.Add(Button("Włącz ten plan",async()=>{if(!Confirm("Zmienić plan zasilania?",plan.Name+"\n\nPoprzedni plan zostanie zapisany w Historii. Dostępność i działanie planów zależą od urządzenia."))return;await Work(()=>{engine.Apply("Plan zasilania: "+plan.Name,new[]{Catalog.Power(plan.Id)});return "Zmieniono i zweryfikowano plan zasilania.";});}));Page.Children.Add(Card(s));}
    Page.Children.Add(Button("Otwórz ustawienia zasilania Windows",()=>Open("ms-settings:powersleep")));
   }catch(Exception ex){if(current=="Zasilanie")loading.Text="Błąd odczytu: "+ex.Message;}
  }
